@@ -214,6 +214,7 @@ public class DHttpServer
 					} 
 					else 
 					{
+						sout.Flush(); // headers before the body
 						using(FileStream stream = File.Open(ff, FileMode.Open, FileAccess.Read, FileShare.Read))
 						{
 				            stream.CopyTo(sout.BaseStream);
