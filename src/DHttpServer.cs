@@ -113,11 +113,19 @@ public class DHttpServer
 					string[] tokens = request.Split(new char[]{' ','?'});
 					doRequest(tokens[1],output);
 				} 
+				catch (IOException) 
+				{
+					// the client has gone: no answer can reach it
+				}
 				catch (Exception e) 
 				{
 					writeFailure(output,e.ToString());
 				}
-				output.Flush(); // get rid of buffered data
+				try
+				{
+					output.Flush(); // get rid of buffered data
+				}
+				catch (IOException) {}
 				input = null;
 				output = null;
 				s.Close();

@@ -94,10 +94,19 @@ public class ServerTests : IDisposable
 		[Fact]
 		public void StartServesIndexAndQuitEndsIt()
 		{
+			File.WriteAllText(Path.Combine(site, "big.html"), new string('x', 1<<23));
 			int port = FreePort();
 			using (Process p = Run(port.ToString(), site))
 			{
 				Assert.EndsWith("<h1>home</h1>\n", Get(port, "/"));
+				using (TcpClient gone = new TcpClient())
+				{
+					gone.Connect(IPAddress.Loopback, port);
+					gone.GetStream().Write(Encoding.ASCII.GetBytes("GET /big.html HTTP/1.0\r\n\r\n"));
+					gone.GetStream().ReadByte();
+					gone.LingerState = new LingerOption(true, 0); // close with a reset
+				}
+				Assert.False(p.WaitForExit(1000));
 				p.StandardInput.WriteLine("quit");
 				Assert.Contains("Terminated by user", Finish(p));
 			}
