@@ -198,15 +198,17 @@ public class DHttpServer
 							case "SVG":
 							case "SVGZ":
 								mime_type = "image/svg+xml";
-								isText=true;
+								isText=(ext=="SVG"); // svgz is gzip: sent as it is
 								break;
 							case "EOT":
 								mime_type = "application/vnd.ms-fontobject";
 								break;
 							case "TTF":
+							default:
 								mime_type = "application/octet-stream";
 								break;
-							default:
+							case "HTML":
+							case "HTM":
 							    mime_type = "text/html";
 								isText=true;
 						break;

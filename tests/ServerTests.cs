@@ -156,11 +156,16 @@ public class ServerTests : IDisposable
 		{
 			byte[] png = { 0x89, (byte) 'P', (byte) 'N', (byte) 'G', 0x0D, 0x0A, 0x00, 0xFF };
 			File.WriteAllBytes(Path.Combine(site, "pic.png"), png);
+			File.WriteAllBytes(Path.Combine(site, "doc.pdf"), png);
 			int port = StartServer();
 			string text = Get(port, "/pic.png");
 			int body = text.IndexOf("\n\n")+2;
 			Assert.StartsWith("HTTP/1.0 200 OK\n", text);
 			Assert.Contains("Content-Type: image/png\n", text.Substring(0, body));
+			Assert.Equal(png, Encoding.Latin1.GetBytes(text.Substring(body)));
+			text = Get(port, "/doc.pdf");
+			body = text.IndexOf("\n\n")+2;
+			Assert.Contains("Content-Type: application/octet-stream\n", text.Substring(0, body));
 			Assert.Equal(png, Encoding.Latin1.GetBytes(text.Substring(body)));
 		}
 	}
