@@ -35,7 +35,7 @@ class Program
 				{
 					s=Console.ReadLine();
 				}
-				while (s.ToLower()!="quit");
+				while (s!=null && s.ToLower()!="quit");
 				webServer.stop();
 				webServer=null;
 				Console.WriteLine("Terminated by user");
