@@ -12,10 +12,10 @@ public class DHttpServer
 		bool is_active = true;
 		
 		
-		public DHttpServer(int port,string xbasefolder)
+		public DHttpServer(int port,string basefolder)
 		{
 			this.port = port;
-			basefolder=xbasefolder;
+			this.basefolder=basefolder;
 		}
 		
 		public bool active
