@@ -47,7 +47,7 @@ public class DHttpServer
 					}
 					
 					TcpClient clientSocket = listener.AcceptTcpClient();
-					DHttpServer.doCommand cc = new DHttpServer.doCommand(clientSocket,basefolder);
+					doCommand cc = new doCommand(clientSocket,basefolder);
 					Thread t = new Thread(new ThreadStart(cc.process) );
 					t.Start();
 				}
