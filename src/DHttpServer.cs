@@ -249,10 +249,7 @@ public class DHttpServer
 
 			 private void writeFailure(StreamWriter sout, string ff)
 			 {
-				string line;
-				
-				line = "File: "+ff+" not found";
-				sout.WriteLine("HTTP/1.0 404 " + line);
+				sout.WriteLine("HTTP/1.0 404 File: "+ff+" not found");
 				sout.WriteLine("Connection: close");
 				sout.WriteLine("");
 			 }
